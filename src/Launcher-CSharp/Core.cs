@@ -241,7 +241,7 @@ public sealed class LauncherCore
         }
     }
 
-    string Request(string url, CookieContainer cookies, string body, string type,
+    internal static string Request(string url, CookieContainer cookies, string body, string type,
         CancellationToken cancel)
     {
         var request = (HttpWebRequest)WebRequest.Create(url);
@@ -776,5 +776,81 @@ public sealed class LauncherCore
                 name = Environment.MachineName, server_sync = false }));
         if (File.Exists(path)) File.Delete(path);
         File.Move(replacement, path);
+    }
+}
+
+public sealed class DevelopmentDownloadSize
+{
+    public long engine_bytes = -1;
+    public long workspace_bytes = -1;
+
+    public static DevelopmentDownloadSize Fetch()
+    {
+        var size = new JavaScriptSerializer().Deserialize<DevelopmentDownloadSize>(LauncherCore.Request(
+            "https://devportal.example/development/?format=size", new CookieContainer(), null, null, CancellationToken.None));
+        if (size == null || size.engine_bytes < 0 || size.workspace_bytes < 0)
+            throw new IOException("The development pack size could not be read. Setup shows it before downloading.");
+        return size;
+    }
+
+    public string Message
+    {
+        get
+        {
+            return "The development pack downloads " + Gigabytes(engine_bytes + workspace_bytes) + ": Unreal Engine 5.7.4 " + Gigabytes(engine_bytes) +
+                " and the Dravilio workspace " + Gigabytes(workspace_bytes) + ".\n\nVerified downloads are reused. Missing development tools download extra. VPS downloads may take a long time.";
+        }
+    }
+
+    public string Summary
+    {
+        get { return "The development pack downloads " + Gigabytes(engine_bytes + workspace_bytes) + "."; }
+    }
+
+    public static string Gigabytes(long bytes)
+    {
+        return (bytes / 1073741824d).ToString("N1") + " GB";
+    }
+}
+
+public static class PrerequisiteSession
+{
+    public static bool Diagnose()
+    {
+        string appRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dravilio");
+        string diagnosticsRoot = Path.Combine(appRoot, "Diagnostics");
+        Directory.CreateDirectory(diagnosticsRoot);
+        var trace = new ExtractionDiagnosticTrace(null);
+        var result = new Dictionary<string, object>();
+        bool passed = true;
+        result["schema"] = 1;
+        result["checks"] = trace.Operations;
+        result["utc"] = DateTime.UtcNow.ToString("o");
+        result["runtime"] = Environment.Version.ToString();
+        foreach (string folder in new[] { AppDomain.CurrentDomain.BaseDirectory, Path.Combine(appRoot, "Downloads"), Path.Combine(appRoot, "Engines"), Path.GetTempPath() })
+        {
+            string probe = Path.Combine(folder, "permission-probe-" + Guid.NewGuid().ToString("N") + ".tmp");
+            try
+            {
+                trace.Begin("permission.create_folder", folder);
+                Directory.CreateDirectory(folder);
+                trace.Begin("permission.write_file", probe);
+                File.WriteAllText(probe, "Dravilio permission diagnostic");
+                trace.Begin("permission.read_file", probe);
+                if (File.ReadAllText(probe) != "Dravilio permission diagnostic")
+                    throw new IOException("Probe content mismatch.");
+                trace.Begin("permission.delete_file", probe);
+                File.Delete(probe);
+                trace.Complete();
+            }
+            catch (Exception error)
+            {
+                trace.Fail(error);
+                passed = false;
+            }
+        }
+        result["passed"] = passed;
+        File.WriteAllText(Path.Combine(diagnosticsRoot, "permission-probe.json"), new JavaScriptSerializer().Serialize(result));
+        return passed;
     }
 }

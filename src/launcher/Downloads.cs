@@ -73,6 +73,11 @@ public sealed class EnrollmentCredentials
     }
 }
 
+public interface IEnrollmentClientStage : IDisposable
+{
+    Task Install(System.Threading.CancellationToken cancel);
+}
+
 public static class EnrollmentLifecycle
 {
     public const string ReviewedMsiSha256 = "f4668340028aa209a148b5d0a15846434e2c90ae2596841e9c75fd607cf045a5";

@@ -1,0 +1,32 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Each test gets its own LocalApplicationData (XDG_DATA_HOME under Mono) and temporary folder.
+public abstract class Sandbox : IDisposable
+{
+    protected readonly string Temp = Path.Combine(Path.GetTempPath(), "sydalio-test-" + Guid.NewGuid().ToString("N"));
+    readonly string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME"), path = Environment.GetEnvironmentVariable("PATH");
+    protected Sandbox()
+    {
+        Directory.CreateDirectory(Temp);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp, "data"));
+        Environment.SetEnvironmentVariable("DRAVILIO_UE_ROOT", null);
+    }
+    protected string AppData { get { return Path.Combine(Temp, "data", "Dravilio"); } }
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        Environment.SetEnvironmentVariable("PATH", path);
+        try { Directory.Delete(Temp, true); } catch (IOException) { }
+    }
+    // The real interpreter behind python3 on PATH, so that a test's PATH can hold just it.
+    protected static string RealPython()
+    {
+        var info = new ProcessStartInfo("python3", "-c \"import sys; print(sys.executable)\"") { UseShellExecute = false, RedirectStandardOutput = true };
+        using (var process = Process.Start(info)) return process.StandardOutput.ReadToEnd().Trim();
+    }
+}
