@@ -23,6 +23,20 @@ public abstract class Sandbox : IDisposable
         Environment.SetEnvironmentVariable("PATH", path);
         try { Directory.Delete(Temp, true); } catch (IOException) { }
     }
+    protected static string Repository(params string[] parts)
+    {
+        string folder = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(folder, "stubs"))) folder = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar));
+        return Path.Combine(folder, Path.Combine(parts));
+    }
+    protected string Workspace()
+    {
+        string root = Path.Combine(Temp, "Dravilio");
+        Directory.CreateDirectory(Path.Combine(root, "Config"));
+        File.WriteAllText(Path.Combine(root, "Dravilio.uproject"), "{}");
+        File.WriteAllText(Path.Combine(root, "Config", "engine-version.json"), "{\"major\": 5, \"minor\": 7, \"patch\": 4}");
+        return root;
+    }
     // The real interpreter behind python3 on PATH, so that a test's PATH can hold just it.
     protected static string RealPython()
     {

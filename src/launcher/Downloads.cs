@@ -175,7 +175,7 @@ public static class PrivateDownloads
         if (cfg == null || !cfg.enabled) return null;
         Uri uri;
         if (!Uri.TryCreate(publicUrl, UriKind.Absolute, out uri) || uri.Scheme != "https" ||
-            uri.Host != "downloads.gamestudio.example" || uri.Port != 443 || uri.UserInfo != "" || uri.Fragment != "" ||
+            uri.Host != "downloads.devportal.example" || uri.Port != 443 || uri.UserInfo != "" || uri.Fragment != "" ||
             !uri.AbsolutePath.StartsWith("/download/Dravilio-") && !uri.AbsolutePath.StartsWith("/engine-download/UnrealEngine-"))
             throw new IOException("Invalid backup download address.");
         return Origin + uri.PathAndQuery;
