@@ -71,4 +71,18 @@ public class ReleaseServerTests : Sandbox
         Assert.True(PrivateDownloads.CheckConnection(network, CancellationToken.None));
         Assert.StartsWith("Private server reached and certificate verified.", PrivateDownloads.ObserveConnection(network, CancellationToken.None).Summary());
     }
+
+    [Fact]
+    public void SyncEnrollsThenStopsAtWindowsOnlyStepsAndBuildCarriesOn()
+    {
+        string root = Workspace();
+        Assert.Equal("That developer password is incorrect.", Assert.Throws<IOException>(() => Core().Enroll(root, "wrong", CancellationToken.None)).Message);
+        Assert.Throws<NotImplementedException>(() => Core().Enroll(root, Password, CancellationToken.None));
+        var log = new List<string>();
+        Assert.Throws<LauncherProcessException>(() => LauncherActions.Execute("sync", root, log.Add));
+        File.WriteAllText(Path.Combine(root, "Config", "DevelopmentSync.local.json"), "{}");
+        Environment.SetEnvironmentVariable("DRAVILIO_UE_ROOT", Repository("stubs", "unreal", "UE_5.7.4"));
+        LauncherActions.Execute("build", root, log.Add);
+        Assert.Contains("Sync needs attention. Use Connect sync & chat; local development can continue.", log);
+    }
 }

@@ -40,6 +40,8 @@ internal sealed class LauncherWindow : ScenicForm {
     private readonly LinkLabel uninstall = new LinkLabel();
     private readonly LinkLabel network = new LinkLabel();
     private readonly LinkLabel providers = new LinkLabel();
+    private readonly LinkLabel syncLink = new LinkLabel();
+    private readonly LinkLabel buildLink = new LinkLabel();
     private readonly TextBox log = new TextBox();
     private readonly TextBox liveSummary = new TextBox();
     private readonly Panel contentHost = new Panel();
@@ -114,15 +116,28 @@ internal sealed class LauncherWindow : ScenicForm {
             status.Text = "Pausing…";
             cancellation.Cancel();
         };
-        sourceChoice.SetBounds(26, 348, 370, 74);
+        sourceChoice.SetBounds(26, 348, 370, 52);
         sourceChoice.UseCompactLayout();
         sidePanel.Controls.Add(sourceChoice);
-        note.SetBounds(26, 435, 370, 66);
+        note.SetBounds(26, 410, 370, 66);
         note.Text = "One run installs the engine, Dravilio and missing tools, connects sync and builds the game. Existing downloads are reused.";
         note.Font = new Font("Segoe UI", 9f);
         note.ForeColor = Color.FromArgb(191, 207, 193);
         sidePanel.Controls.Add(note);
-        providers.Text = "AI connections & usage";
+        syncLink.Text = "Connect sync && chat";
+        syncLink.Location = new Point(26, 478);
+        buildLink.Text = "Build";
+        buildLink.Location = new Point(220, 478);
+        foreach (LinkLabel link in new LinkLabel[] { syncLink, buildLink }) {
+            link.AutoSize = true;
+            link.BackColor = Color.Transparent;
+            link.LinkColor = gold;
+            link.ActiveLinkColor = pale;
+            sidePanel.Controls.Add(link);
+        }
+        syncLink.LinkClicked += async (s, e) => await RunTool("sync");
+        buildLink.LinkClicked += async (s, e) => await RunTool("build");
+        providers.Text = "AI connections && usage";
         providers.SetBounds(26, 503, 260, 24);
         providers.LinkColor = gold;
         providers.ActiveLinkColor = pale;
@@ -187,7 +202,18 @@ internal sealed class LauncherWindow : ScenicForm {
 
         GlassPanel enginePanel = new GlassPanel { Location = new Point(470, 24), Size = new Size(506, 110), Anchor = AnchorStyles.Top | AnchorStyles.Right };
         mainSurface.Controls.Add(enginePanel);
-        Label(enginePanel, "UNREAL ENGINE 5.7.4", 20, 12, 460, 25, 11f, FontStyle.Bold).ForeColor = gold;
+        Label(enginePanel, "UNREAL ENGINE 5.7.4", 20, 12, 330, 25, 11f, FontStyle.Bold).ForeColor = gold;
+        LinkLabel unrealSetupLink = new LinkLabel { Text = "Unreal setup", Location = new Point(382, 16), AutoSize = true, BackColor = Color.Transparent, LinkColor = gold };
+        enginePanel.Controls.Add(unrealSetupLink);
+        unrealSetupLink.LinkClicked += (s, e) => {
+            if (busy) {
+                return;
+            }
+            using (UnrealSetupWindow window = new UnrealSetupWindow(root, core.Cache, core.Settings)) {
+                window.ShowDialog(this);
+            }
+            ShowEngineStatus(UnrealInstallation.Find(root));
+        };
         engineStatus.SetBounds(20, 44, 466, 25);
         engineStatus.Text = "Checking installation…";
         enginePanel.Controls.Add(engineStatus);
@@ -406,6 +432,7 @@ internal sealed class LauncherWindow : ScenicForm {
         updates.Enabled = true;
         network.Enabled = !opening;
         providers.Enabled = root != null && !opening && !removingProducts && !uninstallQueued;
+        syncLink.Enabled = buildLink.Enabled = providers.Enabled && !busy;
         primary.Text = setupFailed ? "Retry setup" : setupPaused ? "Resume setup" : !engineMissing && DevelopmentInstall.Ready(root) ? "Play Dravilio" : root != null ? "Finish setup" : "Install everything";
     }
 
