@@ -632,10 +632,12 @@ public sealed class LauncherCore
         long workspaceBytes = workspace == null ? 0 : workspace.workspace.source_bytes + workspace.update.source_bytes;
         long downloadBytes = workspace == null ? 0 : CacheGrowth(workspace.workspace) + CacheGrowth(workspace.update);
         long engineBytes = engine == null ? 0 : CacheGrowth(engine);
+        // Tools go to the system drive; Mono has no System folder, so there it is the root.
+        string system = toolsDirectory ?? Environment.GetFolderPath(Environment.SpecialFolder.System);
         return DevelopmentInstall.SpacePlan(Path.GetPathRoot(target), workspaceBytes,
             Path.GetPathRoot(engineTarget), engine == null ? 0 : engine.source_bytes,
             Path.GetPathRoot(Cache), checked(downloadBytes + engineBytes),
-            Path.GetPathRoot(toolsDirectory ?? Environment.GetFolderPath(Environment.SpecialFolder.System)));
+            Path.GetPathRoot(system == "" ? Path.DirectorySeparatorChar.ToString() : system));
     }
 
     public void CheckSetupSpace(string target, ReleaseInfo workspace, string engineTarget, EngineRelease engine)
