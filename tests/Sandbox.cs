@@ -37,6 +37,15 @@ public abstract class Sandbox : IDisposable
         File.WriteAllText(Path.Combine(root, "Config", "engine-version.json"), "{\"major\": 5, \"minor\": 7, \"patch\": 4}");
         return root;
     }
+    protected static string Engine(string folder, string version = "5.7.4")
+    {
+        Directory.CreateDirectory(Path.Combine(folder, "Engine", "Binaries", "Win64"));
+        Directory.CreateDirectory(Path.Combine(folder, "Engine", "Build"));
+        File.WriteAllText(Path.Combine(folder, "Engine", "Binaries", "Win64", "UnrealEditor.exe"), "editor");
+        string[] parts = version.Split('.');
+        File.WriteAllText(Path.Combine(folder, "Engine", "Build", "Build.version"), "{\"MajorVersion\": " + parts[0] + ", \"MinorVersion\": " + parts[1] + ", \"PatchVersion\": " + parts[2] + "}");
+        return folder;
+    }
     // The real interpreter behind python3 on PATH, so that a test's PATH can hold just it.
     protected static string RealPython()
     {

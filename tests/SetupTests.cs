@@ -8,6 +8,15 @@ using Xunit;
 public class SetupTests : Sandbox
 {
     [Fact]
+    public void PathProbeExtractsPromotesAndReports()
+    {
+        Assert.True(LauncherCore.DiagnoseExtractionPaths());
+        var report = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(AppData, "Diagnostics", "path-probe.json")));
+        Assert.True((bool)report["passed"] && (bool)report["promoted_content_verified"]);
+        Assert.NotEmpty((System.Collections.ArrayList)report["operations"]);
+    }
+
+    [Fact]
     public void PermissionProbeWritesEachFolderAndItsReport()
     {
         Assert.True(PrerequisiteSession.Diagnose());
