@@ -24,6 +24,12 @@ public static class DevelopmentPrerequisites
             .Select(d => Path.Combine(d, file)).Where(File.Exists);
     }
 
+    static IEnumerable<string> OnPath(params string[] names)
+    {
+        return (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Where(folder => folder.Trim().Length > 0)
+            .SelectMany(folder => names.Select(name => Path.Combine(folder.Trim(), name))).Where(File.Exists);
+    }
+
     static bool Probe(string executable, string arguments, out string output)
     {
         output = "";
@@ -51,10 +57,7 @@ public static class DevelopmentPrerequisites
     public static string Python(string root, Action<string> log)
     {
         var candidates = Installed(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Python"), "Python3*", "python.exe")
-            .Concat(Installed(ProgramFiles(false), "Python3*", "python.exe"));
-        foreach (string folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
-            if (folder.Trim().Length > 0)
-                candidates = candidates.Concat(new[] { "python.exe", "python3", "python" }.Select(name => Path.Combine(folder.Trim(), name)).Where(File.Exists));
+            .Concat(Installed(ProgramFiles(false), "Python3*", "python.exe")).Concat(OnPath("python.exe", "python3", "python"));
         foreach (string candidate in candidates)
         {
             if (!Probe(candidate, VersionCheck)) continue;
@@ -73,7 +76,7 @@ public static class DevelopmentPrerequisites
         return Probe(python, ZoneCheck) ? python : null;
     }
 
-    static bool Present(string tool, string root, string engine, Action<string> log)
+    static bool Present(string tool, string root, Action<string> log)
     {
         string output;
         string git = Path.Combine(ProgramFiles(false), "Git", "cmd", "git.exe");
@@ -83,8 +86,7 @@ public static class DevelopmentPrerequisites
             case "Git": return Probe("git", "--version") || File.Exists(git) && Probe(git, "--version");
             case "Git LFS": return Probe("git", "lfs version") || File.Exists(git) && Probe(git, "lfs version");
             case "Blender":
-                return (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Any(folder => folder.Trim().Length > 0 && File.Exists(Path.Combine(folder.Trim(), "blender.exe"))) ||
-                    Installed(Path.Combine(ProgramFiles(false), "Blender Foundation"), "Blender*", "blender.exe").Any();
+                return OnPath("blender.exe").Any() || Installed(Path.Combine(ProgramFiles(false), "Blender Foundation"), "Blender*", "blender.exe").Any();
             case "Visual C++ tools":
                 string vswhere = Path.Combine(ProgramFiles(true), "Microsoft Visual Studio", "Installer", "vswhere.exe");
                 return File.Exists(vswhere) && Probe(vswhere, "-latest -products * -requires Microsoft.VisualStudio.Component.VC.Tools.x86.x64 -property installationPath", out output) && output.Trim().Length > 0;
@@ -156,12 +158,12 @@ public static class DevelopmentPrerequisites
             string tool = ToolChecklist.Names[i];
             cancel.ThrowIfCancellationRequested();
             progress(i, "Checking");
-            if (!Present(tool, root, engine, log))
+            if (!Present(tool, root, log))
             {
                 progress(i, "Installing");
                 Install(tool, root, engine, log, installerActivity);
                 progress(i, "Verifying");
-                if (!Present(tool, root, engine, log))
+                if (!Present(tool, root, log))
                     throw new IOException(tool + " is still missing after its installer finished. Install " + tool + " manually, then choose Retry setup.");
             }
             progress(i, "✓ Ready");
