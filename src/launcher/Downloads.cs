@@ -366,7 +366,7 @@ public static class PrivateDownloads
 
     // Runs a client query with a four-second limit and returns its output,
     // capped at 16 KB.
-    static string ReadClientQuery(string executable, string arguments, System.Threading.CancellationToken cancel, out int exit)
+    internal static string ReadClientQuery(string executable, string arguments, System.Threading.CancellationToken cancel, out int exit)
     {
         exit = -1;
         string result = "";

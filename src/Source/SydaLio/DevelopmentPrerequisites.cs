@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -30,22 +29,12 @@ public static class DevelopmentPrerequisites
             .SelectMany(folder => names.Select(name => Path.Combine(folder.Trim(), name))).Where(File.Exists);
     }
 
+    // A query with PrivateDownloads' four-second limit; true when it exits 0.
     static bool Probe(string executable, string arguments, out string output)
     {
-        output = "";
-        try
-        {
-            using (var process = Process.Start(new ProcessStartInfo(executable, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true }))
-            {
-                var read = process.StandardOutput.ReadToEndAsync();
-                process.StandardError.ReadToEndAsync();
-                if (!process.WaitForExit(5000)) { process.Kill(); return false; }
-                output = read.Result;
-                return process.ExitCode == 0;
-            }
-        }
-        catch (Win32Exception) { return false; }
-        catch (InvalidOperationException) { return false; }
+        int exit;
+        output = PrivateDownloads.ReadClientQuery(executable, arguments, CancellationToken.None, out exit);
+        return exit == 0;
     }
 
     static bool Probe(string executable, string arguments)
