@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -34,6 +35,16 @@ public class ReleaseServerTests : Sandbox
     [Fact]
     public async Task WorkspaceInstallsVerifiedThenAssetRepairIsRefused()
     {
+        string script = Path.Combine(Temp, "Launcher.ps1");
+        File.WriteAllText(script, "old download\n");
+        using (Process old = Process.Start(new ProcessStartInfo("bash", "-c \"exec -a powershell.exe tail -f '" + script + "'\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+        {
+            old.StandardOutput.ReadLine();
+            Assert.StartsWith("Close the old Dravilio PowerShell download window first.", Assert.Throws<IOException>(() => LauncherCore.CheckLegacyDownloader(Temp)).Message);
+            old.Kill();
+            old.WaitForExit();
+        }
+        LauncherCore.CheckLegacyDownloader(Temp);
         LauncherCore core = Core();
         core.UseVpsOnly = true;
         string root = await core.Install(Path.Combine(Temp, "Dev", "Dravilio"), Password, CancellationToken.None);
