@@ -497,7 +497,8 @@ internal sealed class LauncherWindow : ScenicForm {
                 double seconds = (DateTime.UtcNow - lastSpeed).TotalSeconds;
                 if (seconds >= 1d) {
                     double speed = Math.Max(0d, (value.done - lastBytes) / seconds);
-                    string left = speed > 1d ? TimeSpan.FromSeconds(Math.Min(864000d, (value.total - value.done) / speed)).ToString("hh\\:mm\\:ss") : "estimating…";
+                    TimeSpan remaining = TimeSpan.FromSeconds(Math.Min(864000d, (value.total - value.done) / Math.Max(1d, speed)));
+                    string left = speed > 1d ? ((int)remaining.TotalHours).ToString("00") + remaining.ToString("\\:mm\\:ss") : "estimating…";
                     metrics.Text = string.Format("{0:N1} / {1:N1} GiB  ·  {2:N1} MB/s  ·  {3} left", value.done / 1073741824d, value.total / 1073741824d, speed / 1e6, left);
                     lastSpeed = DateTime.UtcNow;
                     lastBytes = value.done;
