@@ -296,7 +296,7 @@ internal sealed class LauncherWindow : ScenicForm {
         }
         RefreshWorkspaceCheck(true);
         UpdateButtons();
-        FormClosing += new FormClosingEventHandler(Closing);
+        FormClosing += ConfirmClosing;
 
         log.Multiline = true;
         log.ReadOnly = true;
@@ -993,7 +993,7 @@ internal sealed class LauncherWindow : ScenicForm {
         await Task.Run(() => LauncherActions.Execute(action, selectedRoot, Log));
     }
 
-    private void Closing(object sender, FormClosingEventArgs e) {
+    private void ConfirmClosing(object sender, FormClosingEventArgs e) {
         if (!busy) {
             return;
         }
