@@ -440,8 +440,7 @@ public sealed class LauncherCore
             using (ManagementObjectCollection processes = searcher.Get())
             foreach (ManagementBaseObject process in processes)
             {
-                object rawCommand = ((ManagementObject)process)["CommandLine"];
-                string command = rawCommand as string;
+                string command = process["CommandLine"] as string;
                 if (command != null && command.IndexOf(script, StringComparison.OrdinalIgnoreCase) >= 0)
                     throw new IOException("Close the old Dravilio PowerShell download window first. This launcher will reuse its completed download parts.");
             }

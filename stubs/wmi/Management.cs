@@ -35,11 +35,6 @@ namespace System.Management
         }
     }
 
-    public class ManagementObject : ManagementBaseObject
-    {
-        internal ManagementObject(Dictionary<string, object> properties) : base(properties) { }
-    }
-
     public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDisposable
     {
         readonly List<ManagementBaseObject> objects;
@@ -94,7 +89,7 @@ namespace System.Management
                 string name = Path.GetFileName(arguments[0]);
                 if (!names.Contains(name)) continue;
                 string command = string.Join(" ", arguments.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a));
-                processes.Add(new ManagementObject(selected.Distinct().ToDictionary(p => p, p => (object)(p == "Name" ? name : command), StringComparer.OrdinalIgnoreCase)));
+                processes.Add(new ManagementBaseObject(selected.Distinct().ToDictionary(p => p, p => (object)(p == "Name" ? name : command), StringComparer.OrdinalIgnoreCase)));
             }
             return new ManagementObjectCollection(processes);
         }
