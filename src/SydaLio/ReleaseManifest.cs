@@ -129,12 +129,12 @@ public class InstallProgress
     public string stage, detail;
     public long done, total;
     public int downloadedStep = -1;
-    public InstallProgress(string s, string d, long n = 0, long t = 0)
+    public InstallProgress(string stage, string detail, long done = 0, long total = 0)
     {
-        stage = s;
-        detail = d;
-        done = n;
-        total = t;
+        this.stage = stage;
+        this.detail = detail;
+        this.done = done;
+        this.total = total;
     }
 }
 public static class UnrealInstallation
