@@ -329,7 +329,7 @@ public sealed class LauncherCore
             Request("https://devportal.example/development/?format=launcher", cookies, null, null, cancel));
         if (release == null || release.workspace == null || release.update == null)
             throw new IOException("The development release is not ready yet.");
-        if (release.engine_version != "5.7.4")
+        if (release.engine_version != UnrealInstallation.RequiredVersion)
             throw new IOException("This release requires a different engine. Download the current launcher from devportal.example.");
         Validate(release.workspace);
         Validate(release.update);
@@ -352,7 +352,7 @@ public sealed class LauncherCore
     public static void ValidateEngineRelease(EngineRelease info)
     {
         PrivateDownloads.Validate(info == null ? null : info.network);
-        if (info == null || info.engine_version != "5.7.4" ||
+        if (info == null || info.engine_version != UnrealInstallation.RequiredVersion ||
             info.archive != "UnrealEngine-5.7.4-Windows.zip" ||
             !Regex.IsMatch(info.sha256 ?? "", "^[a-f0-9]{64}$") ||
             info.bytes <= 0 || info.bytes > 1099511627776L ||
@@ -718,7 +718,7 @@ public sealed class LauncherCore
             var engine = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
                 File.ReadAllText(Path.Combine(root, "Config", "engine-version.json")));
             string version = Convert.ToString(engine["major"]) + "." + Convert.ToString(engine["minor"]) + "." + Convert.ToString(engine["patch"]);
-            if (version == "5.7.4") return;
+            if (version == UnrealInstallation.RequiredVersion) return;
         }
         catch (IOException) { }
         catch (ArgumentException) { }
