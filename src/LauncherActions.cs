@@ -95,9 +95,9 @@ public static class LauncherActions
             string workingDirectory = action.WorkingDirectory, arguments = action.Arguments;
             string expectedScript = Path.Combine(root, "Scripts", "dev_sync.py");
             string quotedCommand = Quote(expectedScript) + " watch --root " + Quote(root);
-            string quotedDirectory = "\"" + expectedScript + "\" watch --root \"" + root + "\"";
+            string fullyQuotedCommand = "\"" + expectedScript + "\" watch --root \"" + root + "\"";
             if (!string.Equals(Path.GetFullPath(workingDirectory), Path.GetFullPath(root), StringComparison.OrdinalIgnoreCase) ||
-                (arguments != quotedCommand && arguments != quotedDirectory)) throw new IOException("Workspace sync task ownership could not be verified.");
+                (arguments != quotedCommand && arguments != fullyQuotedCommand)) throw new IOException("Workspace sync task ownership could not be verified.");
             task.Enabled = false; task.Stop(0); folder.DeleteTask(SyncTaskName(root), 0);
         }
         string lockFile = Path.Combine(root, "Saved", "DevelopmentSync", "client.lock");
@@ -130,7 +130,7 @@ public static class LauncherActions
         taskDef.Settings.StopIfGoingOnBatteries = false; taskDef.Settings.ExecutionTimeLimit = "PT0S";
         taskDef.Settings.RestartCount = 3; taskDef.Settings.RestartInterval = "PT1M";
         dynamic trigger = taskDef.Triggers.Create(9); trigger.UserId = System.Security.Principal.WindowsIdentity.GetCurrent().Name; trigger.Enabled = true;
-        dynamic triggers = taskDef.Triggers.Create(1); triggers.StartBoundary = DateTime.Now.AddMinutes(5).ToString("s"); triggers.Repetition.Interval = "PT5M"; triggers.Enabled = true;
+        dynamic timeTrigger = taskDef.Triggers.Create(1); timeTrigger.StartBoundary = DateTime.Now.AddMinutes(5).ToString("s"); timeTrigger.Repetition.Interval = "PT5M"; timeTrigger.Enabled = true;
         dynamic action = taskDef.Actions.Create(0); action.Path = python; action.WorkingDirectory = root; action.Arguments = Quote(Path.Combine(scripts, "dev_sync.py")) + " watch --root " + Quote(root);
         dynamic registered = folder.RegisterTaskDefinition(name, taskDef, 6, System.Security.Principal.WindowsIdentity.GetCurrent().Name, null, 3, null);
         registered.Run(null);
