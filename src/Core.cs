@@ -88,8 +88,8 @@ public sealed class LauncherCore
         try
         {
             string path = FileSystemPath(stage);
-            if (System.IO.Directory.Exists(path))
-                System.IO.Directory.Delete(path, true);
+            if (Directory.Exists(path))
+                Directory.Delete(path, true);
         }
         catch (IOException) { Report("Cleanup pending", "Temporary extraction files could not be removed. The original setup result is preserved.", 0, 0); }
         catch (UnauthorizedAccessException) { Report("Cleanup pending", "Temporary extraction files could not be removed. The original setup result is preserved.", 0, 0); }

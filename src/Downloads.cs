@@ -324,7 +324,7 @@ public static class PrivateDownloads
         if (WarpExecutable() != null) return new PreparedClient(null, null, cfg.team_name, automatic, report);
 
         if (automatic) EnrollmentLifecycle.RequireReviewedInstaller(cfg.warp_msi_sha256, cfg.warp_msi_bytes);
-        string folder = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dravilio", "NetworkSetup", Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder); string file = Path.Combine(folder, "Cloudflare-One.msi");
+        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dravilio", "NetworkSetup", Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder); string file = Path.Combine(folder, "Cloudflare-One.msi");
         try
         {
             await Task.Run(() =>
@@ -349,7 +349,7 @@ public static class PrivateDownloads
                 }
                 catch (WebException) { cancel.ThrowIfCancellationRequested(); throw new IOException("Could not download Cloudflare setup. Retry or use the official download page."); }
                 if (DigestFile(file) != cfg.warp_msi_sha256) throw new IOException("Cloudflare installer checksum failed. Nothing was installed.");
-                cancel.ThrowIfCancellationRequested(); return;
+                cancel.ThrowIfCancellationRequested();
             }).ConfigureAwait(false);
             return new PreparedClient(folder, file, cfg.team_name, automatic, report);
         }
